@@ -553,9 +553,9 @@ namespace SelneTec
 				}
 
 				// The state table. In Idle, Close is a no-op that returns Ok. In Opening, a
-				// repeated Open returns None. OperationInit and OperationStart accept nothing but
-				// Cancel. ForcedCancel accepts only Close. SendEot and Closing reach the default
-				// branch.
+				// repeated Open returns None. WaitContinue accepts Continue and Close, which sends
+				// EOT before closing. OperationInit and OperationStart accept nothing but Cancel.
+				// ForcedCancel accepts only Close. SendEot and Closing reach the default branch.
 				switch (GetPublicState())
 				{
 					case EPublicState.Idle:
@@ -588,7 +588,7 @@ namespace SelneTec
 						}
 						break;
 					case EPublicState.WaitContinue:
-						if ((ECmd)cmd != ECmd.Continue)
+						if ((ECmd)cmd != ECmd.Continue && (ECmd)cmd != ECmd.Close)
 							return MakeErr(Err.UnexpectedCmd);
 						break;
 					case EPublicState.OperationInit:
@@ -1148,6 +1148,7 @@ namespace SelneTec
 			if (cmd == ECmd.Close)
 			{
 				Log.Debug("close cmd received");
+				AutoReconnect = false;
 				Processor = Proc_SendEotAndClose_Init;
 				return;
 			}
@@ -1603,8 +1604,8 @@ namespace SelneTec
 		private void Proc_SendEotAndClose_Init(bool cancel)
 		{
 			SetPublicState(EPublicState.Closing);
-			// AutoReconnect is not cleared on this path, so once the link closes, Proc_Close
-			// reopens it if it was set.
+			// Proc_WaitContinue cleared AutoReconnect, so once the link closes, Proc_Close goes
+			// Idle.
 			var r = Io.TransmitSimple_Init(ECtrlSymbols.EOT, null, 0);
 			Log.Debug("init send EOT r: " + Ret.ToString(r));
 			if (r < 0)
