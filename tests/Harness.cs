@@ -22,6 +22,9 @@ namespace SelneTec {
         public const byte ACK = (byte)ECtrlSymbols.ACK, EOT = (byte)ECtrlSymbols.EOT;
 
         public readonly Ecr Ecr = new Ecr();
+        /// <summary>
+        /// The Idle that the worker reports as it starts may come before the handler is attached.
+        /// </summary>
         public readonly List<int> States = new List<int>();
         public readonly string SessionFile = Path.GetTempFileName();
         public readonly int Port = FreePort();
@@ -122,6 +125,20 @@ namespace SelneTec {
             var frame = peer.Receive();
             peer.Send( ACK );
             return Terminal.ToPacket( frame );
+        }
+
+        /// <summary>
+        /// Starts the operation with the peer playing its init, then runs Continue on another
+        /// thread and returns that run once the peer has ACKed the request.
+        /// </summary>
+        public Task<int> StartAndContinue( Terminal peer, string operation, string session ) {
+            Set( "operation", operation );
+            var start = Task.Run( () => Exec( Ecr.ECmd.Start ) );
+            Init( peer, ECtrlSymbols.DC4, session );
+            Assert.Equal( Ret.Ok, start.Result );
+            var cont = Task.Run( () => Exec( Ecr.ECmd.Continue ) );
+            Request( peer );
+            return cont;
         }
 
         public static int CommErr( Comm.Err err ) {

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -60,12 +61,7 @@ namespace SelneTec {
         public void CancelWhileWaitingForTheResultSendsEot() {
             using( var h = new Harness() ) {
                 var peer = h.Open();
-                h.Set( "operation", "balance" );
-                var start = Task.Run( () => h.Exec( Ecr.ECmd.Start ) );
-                Harness.Init( peer, ECtrlSymbols.DC4, "000005" );
-                Assert.Equal( Ret.Ok, start.Result );
-                var cont = Task.Run( () => h.Exec( Ecr.ECmd.Continue ) );
-                Harness.Request( peer );
+                var cont = h.StartAndContinue( peer, "balance", "000005" );
                 Assert.Equal( Ret.None, h.Exec( Ecr.ECmd.Cancel ) );
                 Assert.Equal( Harness.CommErr( Comm.Err.UserCancel ), cont.Result );
                 Assert.Equal( new[] { Harness.EOT }, peer.Receive() );
@@ -93,13 +89,8 @@ namespace SelneTec {
         public void WrongTag03SavesTheSessionForAForcedCancel() {
             using( var h = new Harness() ) {
                 var peer = h.Open();
-                h.Set( "operation", "sale" );
                 h.Set( "t_ack", "500" );
-                var start = Task.Run( () => h.Exec( Ecr.ECmd.Start ) );
-                Harness.Init( peer, ECtrlSymbols.DC4, "000009" );
-                Assert.Equal( Ret.Ok, start.Result );
-                var cont = Task.Run( () => h.Exec( Ecr.ECmd.Continue ) );
-                Harness.Request( peer );
+                var cont = h.StartAndContinue( peer, "sale", "000009" );
                 Assert.True( peer.SendAndWaitAck( Harness.Pkt( "00", "000009", "03", "R", "06", "OK" ) ) );
                 Assert.Equal( Harness.InvalidRsp, cont.Result );
                 Assert.Equal( new[] { Harness.EOT }, peer.Receive() );
@@ -158,7 +149,7 @@ namespace SelneTec {
                 h.WaitState( Harness.Idle );
                 Assert.Equal( new[] { "card/insert card" }, pos );
                 Assert.Equal( new[] { Harness.Opening, Harness.Ready, Harness.OperationInit, Harness.WaitContinue,
-                    Harness.OperationStart, Harness.SendEot, Harness.Ready, Harness.Closing, Harness.Idle }, h.States );
+                    Harness.OperationStart, Harness.SendEot, Harness.Ready, Harness.Closing, Harness.Idle }, h.States.SkipWhile( s => s == Harness.Idle ) );
                 Assert.True( serve.Wait( 5000 ) );
             }
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -60,7 +61,7 @@ namespace SelneTec {
             h.WaitState( Harness.Opening );
             SetLines( Cts );
             h.WaitState( Harness.Ready );
-            Assert.Equal( new[] { Harness.Opening, Harness.Ready, Harness.Closing, Harness.Opening, Harness.Ready }, h.States );
+            Assert.Equal( new[] { Harness.Opening, Harness.Ready, Harness.Closing, Harness.Opening, Harness.Ready }, h.States.SkipWhile( s => s == Harness.Idle ) );
         }
 
         [Fact]
