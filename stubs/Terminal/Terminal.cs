@@ -96,12 +96,13 @@ namespace SelneTec {
             // run_app and terminal_block get no result.
             if( sym == (byte)ECtrlSymbols.SYN || op == "O" ) return;
 
+            // Results echo the request's fields, with this session's number and 06 = OK.
             var res = new Packet( null );
+            req.CopyTo( res );
+            res.SetByTag( "00", session.ToString( "D6" ) );
+            res.SetByTag( "06", "OK" );
             if( op == "r" ) {
                 // The forced cancel: one result, then the library's EOT.
-                res.SetByTag( "00", session.ToString( "D6" ) );
-                res.SetByTag( "03", op );
-                res.SetByTag( "06", "OK" );
                 if( SendAndWaitAck( res ) ) Receive();
                 return;
             }
@@ -117,9 +118,6 @@ namespace SelneTec {
             var receipt = Encoding.UTF8.GetString( frame, 1, frame.Length-2 ).Replace( (char)0x1C, '\n' );
             int half = receipt.Length/2;
             foreach( var part in new[] { receipt.Substring( 0, half ), receipt.Substring( half ) } ) {
-                req.CopyTo( res );
-                res.SetByTag( "00", session.ToString( "D6" ) );
-                res.SetByTag( "06", "OK" );
                 res.SetByName( "BinDATA", part );
                 if( !SendAndWaitAck( res ) ) return;
             }
