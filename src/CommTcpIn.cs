@@ -93,9 +93,9 @@ namespace SelneTec {
                     // The backlog of 10 lets up to 10 pending connections queue while the previous
                     // accept is handled.
                     tcpListener.Start( 10 );
-                    tcpListener.BeginAcceptTcpClient( new AsyncCallback(AcceptCallback), tcpListener );
                     CommState = ECommState.Opening;
                     Proc = Proc_Opening;
+                    tcpListener.BeginAcceptTcpClient( new AsyncCallback(AcceptCallback), tcpListener );
                     res = Ret.None;
                 } catch( Exception e ) {
                     Log.Error( "open exception: "+e.ToString() );

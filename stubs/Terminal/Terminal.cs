@@ -102,8 +102,11 @@ namespace SelneTec {
             res.SetByTag( "00", session.ToString( "D6" ) );
             res.SetByTag( "06", "OK" );
             if( op == "r" ) {
-                // The forced cancel: one result, then the library's EOT.
-                if( SendAndWaitAck( res ) ) Receive();
+                // A reversal or the forced cancel: one result, then EOT both ways. After a forced
+                // cancel the library sends its EOT unasked and drops this one.
+                if( !SendAndWaitAck( res ) ) return;
+                Send( EOT );
+                Receive();
                 return;
             }
 
