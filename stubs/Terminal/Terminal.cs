@@ -102,27 +102,24 @@ namespace SelneTec {
             res.SetByTag( "00", session.ToString( "D6" ) );
             res.SetByTag( "06", "OK" );
             if( op == "r" ) {
-                // A reversal or the forced cancel: one result, then EOT both ways. After a forced
-                // cancel the library sends its EOT unasked and drops this one.
+                // A reversal or the forced cancel: one result. After a forced cancel the library
+                // sends its EOT unasked and drops the one below.
                 if( !SendAndWaitAck( res ) ) return;
-                Send( EOT );
-                Receive();
-                return;
-            }
+            } else {
+                var state = new Packet( null );
+                state.SetByName( "PosState", "card" );
+                state.SetByName( "PosStateMsg", "insert card" );
+                state.Make( true );
+                state.GetStream().GetBuffer()[2] = ETB;
+                Send( state.GetStream().ToArray() );
 
-            var state = new Packet( null );
-            state.SetByName( "PosState", "card" );
-            state.SetByName( "PosStateMsg", "insert card" );
-            state.Make( true );
-            state.GetStream().GetBuffer()[2] = ETB;
-            Send( state.GetStream().ToArray() );
-
-            // The receipt is the request's own text, one line a field, sent in two halves.
-            var receipt = Encoding.UTF8.GetString( frame, 1, frame.Length-2 ).Replace( (char)0x1C, '\n' );
-            int half = receipt.Length/2;
-            foreach( var part in new[] { receipt.Substring( 0, half ), receipt.Substring( half ) } ) {
-                res.SetByName( "BinDATA", part );
-                if( !SendAndWaitAck( res ) ) return;
+                // The receipt is the request's own text, one line a field, sent in two halves.
+                var receipt = Encoding.UTF8.GetString( frame, 1, frame.Length-2 ).Replace( (char)0x1C, '\n' );
+                int half = receipt.Length/2;
+                foreach( var part in new[] { receipt.Substring( 0, half ), receipt.Substring( half ) } ) {
+                    res.SetByName( "BinDATA", part );
+                    if( !SendAndWaitAck( res ) ) return;
+                }
             }
             Send( EOT );
             Receive();
