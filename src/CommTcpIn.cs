@@ -34,7 +34,7 @@ namespace SelneTec {
 
         /// <summary>
         /// tcpListener lives from Open until Close or a cancelled open. tcpClient is swapped by the
-        /// accept callback.
+        /// accept callback, under ClientLock.
         /// </summary>
         TcpListener tcpListener;
         TcpClient   tcpClient;
@@ -43,9 +43,11 @@ namespace SelneTec {
         const string Param_Port    = "port";
 
         /// <summary>
-        /// Read and written both by the caller's thread and by the accept callback.
+        /// Read and written both by the caller's thread and by the accept callback, under
+        /// ClientLock like tcpClient.
         /// </summary>
         ECommState CommState = ECommState.Closed;
+        readonly object ClientLock = new object();
         Func<bool,int> Proc;
         LogWrap Log = new LogWrap();
 
@@ -58,16 +60,18 @@ namespace SelneTec {
         /// the peer has closed, and the state then turns to Error.
         /// </summary>
         public ECommState GetState() {
-            if( CommState == ECommState.Opened ) {
-                if( tcpClient == null ||
-                    (tcpClient.Client.Poll( 0, SelectMode.SelectRead ) &&
-                    tcpClient.Client.Available == 0))
-                {
-                    Log.Info( "link down" );
-                    CommState = ECommState.Error;
+            lock( ClientLock ) {
+                if( CommState == ECommState.Opened ) {
+                    if( tcpClient == null ||
+                        (tcpClient.Client.Poll( 0, SelectMode.SelectRead ) &&
+                        tcpClient.Client.Available == 0))
+                    {
+                        Log.Info( "link down" );
+                        CommState = ECommState.Error;
+                    }
                 }
+                return CommState;
             }
-            return CommState;
         }
 
         /// <summary>
@@ -116,15 +120,17 @@ namespace SelneTec {
             try {
                 TcpListener listener = (TcpListener)ar.AsyncState;
                 // Only one client is kept: the earlier connection is closed before the new one is
-                // taken.
-                CloseClient();
-                tcpClient = listener.EndAcceptTcpClient( ar );
+                // taken, under the lock, so the caller's thread never sees the swap half done.
+                lock( ClientLock ) {
+                    CloseClient();
+                    tcpClient = listener.EndAcceptTcpClient( ar );
 
-                if( CommState == ECommState.Opened ) {
-                    Log.Info( "new link up" );
-                } else {
-                    CommState = ECommState.Opened;
-                    Log.Info( "link up" );
+                    if( CommState == ECommState.Opened ) {
+                        Log.Info( "new link up" );
+                    } else {
+                        CommState = ECommState.Opened;
+                        Log.Info( "link up" );
+                    }
                 }
                 // Re-arms the accept so a reconnecting terminal can replace the current link.
                 listener.BeginAcceptTcpClient( new AsyncCallback(AcceptCallback), listener );
@@ -163,9 +169,11 @@ namespace SelneTec {
         }
 
         private void CloseClient() {
-            if( tcpClient != null ) {
-                tcpClient.Close();
-                tcpClient = null;
+            lock( ClientLock ) {
+                if( tcpClient != null ) {
+                    tcpClient.Close();
+                    tcpClient = null;
+                }
             }
         }
 
@@ -184,13 +192,15 @@ namespace SelneTec {
         /// client, becomes WriteError and the Error state.
         /// </summary>
         public int Write( byte[] buffer, int offset, int count ) {
-            try {
-                tcpClient.Client.Send( buffer, offset, count, SocketFlags.None );
-                return count;
-            } catch( Exception e ) {
-                Log.Error( "write exception: "+e.ToString() );
-                CommState = ECommState.Error;
-                return MakeErr( Err.WriteError );
+            lock( ClientLock ) {
+                try {
+                    tcpClient.Client.Send( buffer, offset, count, SocketFlags.None );
+                    return count;
+                } catch( Exception e ) {
+                    Log.Error( "write exception: "+e.ToString() );
+                    CommState = ECommState.Error;
+                    return MakeErr( Err.WriteError );
+                }
             }
         }
 
@@ -200,18 +210,20 @@ namespace SelneTec {
         /// </summary>
         public int Read( byte[] buffer, int offset, int count ) {
             int res;
-            try {
-                var max = tcpClient.Client.Available;
-                if( max < count ) count = max;
+            lock( ClientLock ) {
+                try {
+                    var max = tcpClient.Client.Available;
+                    if( max < count ) count = max;
 
-                if( count > 0 ) {
-                    tcpClient.Client.Receive( buffer, offset, count, SocketFlags.None );
+                    if( count > 0 ) {
+                        count = tcpClient.Client.Receive( buffer, offset, count, SocketFlags.None );
+                    }
+                    res = count;
+                } catch( Exception e ) {
+                    Log.Error( "read exception: "+e.ToString() );
+                    CommState = ECommState.Error;
+                    res = MakeErr( Err.ReadError );
                 }
-                res = count;
-            } catch( Exception e ) {
-                Log.Error( "read exception: "+e.ToString() );
-                CommState = ECommState.Error;
-                res = MakeErr( Err.ReadError );
             }
             return res;
         }
