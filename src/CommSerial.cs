@@ -209,7 +209,7 @@ namespace SelneTec {
                 var max = ComPort.BytesToRead;
                 if( max < count ) count = max;
                 if( count > 0 ) {
-                    ComPort.Read( buffer, offset, count );
+                    count = ComPort.Read( buffer, offset, count );
                 }
                 res = count;
             } catch( Exception e ) {
@@ -281,10 +281,12 @@ namespace SelneTec {
         /// With no step pending it reports Ok, which lets the open and close sequences finish.
         /// </summary>
         public int Processor( bool cancel ) {
-            if( Proc == null ) {
+            // Read once, since the pin-change handler can clear Proc from its own thread.
+            var proc = Proc;
+            if( proc == null ) {
                 return Ret.Ok;
             }
-            int res = Proc( cancel );
+            int res = proc( cancel );
             if( res != Ret.None ) {
                 Proc = null;
             }
