@@ -184,9 +184,10 @@ namespace SelneTec {
             WrSize = (int)SmallStrm.Length;
             WrPos = 0;
             WrWaitAck = (ack_timeout != 0);
-            // Stores ack_timeout as RdTimer's timeout; Proc_Transmit_WaitAck_Init relies on this
-            // by passing 0 to receive_init.
-            RdTimer.SetTimeout( ack_timeout );
+            // Stores a nonzero ack_timeout as RdTimer's timeout; Proc_Transmit_WaitAck_Init relies
+            // on this by passing 0 to receive_init. 0 keeps the receive timeout, so the ACK that
+            // Proc_Receive sends leaves it for Receive_Restart.
+            if( ack_timeout != 0 ) RdTimer.SetTimeout( ack_timeout );
         }
 
         /// <summary>
@@ -221,7 +222,7 @@ namespace SelneTec {
             WrSize = (int)strm.Length;
             WrPos = 0;
             WrWaitAck = (ack_timeout != 0);
-            RdTimer.SetTimeout( ack_timeout );
+            if( ack_timeout != 0 ) RdTimer.SetTimeout( ack_timeout );
             Proc = Proc_Transmit;
             Log.Debug( "transmit started" );
             return Ret.None;
