@@ -322,6 +322,10 @@ namespace SelneTec
 		private volatile int CmdResult;
 		private object CmdUserArg;
 		private object PublicStateLock = new object();
+		/// <summary>
+		/// Makes Exec's check of WaitNewCmd and its reset one step for concurrent callers.
+		/// </summary>
+		private object ExecLock = new object();
 		private EPublicState PublicState;
 		private ExpTimer Tmr;
 		/// <summary>
@@ -602,17 +606,20 @@ namespace SelneTec
 						return MakeErr(Err.InternalError);
 				}
 
-				// A second check, because the state can allow a command while the worker is still
-				// finishing the previous one.
-				if (WaitNewCmd.WaitOne(1) == false)
-					return MakeErr(Err.Busy);
+				lock (ExecLock)
+				{
+					// A second check, because the state can allow a command while the worker is
+					// still finishing the previous one.
+					if (WaitNewCmd.WaitOne(1) == false)
+						return MakeErr(Err.Busy);
 
-				// WaitNewCmd is reset before NewCmd is written and signalled, so a concurrent Exec
-				// or SetValue sees Busy rather than overwriting the command.
-				WaitNewCmd.Reset();
-				CmdUserArg = user_arg;
-				NewCmd = (ECmd)cmd;
-				NewCmdExist.Set();
+					// WaitNewCmd is reset under ExecLock, before NewCmd is written and signalled, so
+					// a concurrent Exec or SetValue sees Busy rather than overwriting the command.
+					WaitNewCmd.Reset();
+					CmdUserArg = user_arg;
+					NewCmd = (ECmd)cmd;
+					NewCmdExist.Set();
+				}
 
 				r = Ret.None;
 				// With no onExecEnd handler, Exec blocks until ExecuteEnd sets WaitNewCmd and then
