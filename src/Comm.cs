@@ -441,7 +441,7 @@ namespace SelneTec {
                         res = MakeErr( Err.RxEot );
                         break;
                     // Finishes with Ret.Ok and sends no ACK, unlike STX.
-                    case 0x17:
+                    case (int)ECtrlSymbols.ETB:
                         Log.Debug( "status pkt received" );
                         res = Ret.Ok; // 0x17 always correct, no resp
                         break;
