@@ -1458,7 +1458,7 @@ namespace SelneTec
 									break;
 								}
 
-								FcReqPkt.SetByTag("03", new string('r', 1));
+								FcReqPkt.SetByTag("03", "r");
 								FcReqPkt.SetByTag("18", ReadSessionNumber());
 								FcReqPkt.Make(true);
 								r = Io.Transmit_Init(FcReqPkt.GetStream(), RxTimeout_WaitAck);
