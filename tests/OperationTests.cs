@@ -180,8 +180,8 @@ namespace SelneTec {
                 Assert.Equal( Ret.Ok, h.Exec( Ecr.ECmd.Close ) );
 
                 var steps = new (string, string, int)[] {
-                    ( "comm.x", "", Ret.MakeErr( PObj.Comm, (uint)Comm.Err.TypeNotSpecified ) ),
-                    ( "comm.type", "modem", Ret.MakeErr( PObj.Comm, (uint)Comm.Err.InvalidCommType ) ),
+                    ( "comm.x", "", Harness.CommErr( Comm.Err.TypeNotSpecified ) ),
+                    ( "comm.type", "modem", Harness.CommErr( Comm.Err.InvalidCommType ) ),
                     ( "comm.type", "tcp_in", Ret.MakeErr( PObj.CommSockIn, (uint)CommTcpIn.Err.NoAdr ) ),
                     ( "comm.ip", "localhost", Ret.MakeErr( PObj.CommSockIn, (uint)CommTcpIn.Err.InvalidAdr ) ),
                     ( "comm.ip", "127.0.0.1", Ret.MakeErr( PObj.CommSockIn, (uint)CommTcpIn.Err.NoPort ) ),
